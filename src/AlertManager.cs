@@ -113,9 +113,9 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
             WebCaseGenerationType webCaseGenerationType;
             try
             {
-                webCaseGenerationType = WebCaseGenerationType.ETorritix;
                 if (!Enum.TryParse(Setting.Settings.GetInstance().WebCaseGenerationType, out webCaseGenerationType))
                 {
+                    webCaseGenerationType = WebCaseGenerationType.ETorritix;
                     ourLogger.LogEvent(GetType().Name, LogLevel.WARN, "Couldn't determine which WCG type to use, defaulting to ETorritix.");
                 }
                 myWCGServer = new WebCaseGenerationManager(webCaseGenerationType);
@@ -1357,11 +1357,11 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                         persistenceManager.Truncate("CloudUITabs");
 
                         string displayCulture = culture.Name;
-                        string tabDisplayName = null;
 
                         //Insert/Update the display names for each tabs.
                         foreach (CloudUIFeatureType tabData in regDetails.CloudUIFeatureList)
                         {
+                            string tabDisplayName = null;
                             //Get Tab display value based on the culture.
                             int cultureTabDisplayIdx;
                             // Tab names are matched by exact culture name, such as "en-US". A

@@ -43,7 +43,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
             // instance that already exists.
             myUrl = Settings.GetInstance().PhoneHomeURL;
 
-            Logger.GetInstance().LogEvent( this.GetType().Name, LogLevel.Information, "Initializing " + myType.ToString() + " connection to server at: " + myUrl );
+            Logger.GetInstance().LogEvent( this.GetType().Name, LogLevel.INFO, "Initializing " + myType.ToString() + " connection to server at: " + myUrl );
             switch ( myType )
             {
                 case WebCaseGenerationType.Native:
@@ -606,10 +606,10 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                     nClientInfo.PrimaryPhoneNumber = CustomerHeader.PrimaryContact.PhoneNumber1;
                     nClientInfo.CompanyName = CustomerHeader.CompanyName;
 
-                    ResponseHeaderType returnvalue = myWebCaseGeneration.DeviceOperation( nSourceHeader, nClientInfo, nDevicesToUpload, out totalDeviceCount, out nDevicesUploaded );
+                    ResponseHeaderType nReturnvalue = myWebCaseGeneration.DeviceOperation( nSourceHeader, nClientInfo, nDevicesToUpload, out totalDeviceCount, out nDevicesUploaded );
 
                     devicesUploaded = ConvertUploadStatusResponseData( nDevicesUploaded );
-                    WebCaseGenerationETorritix.ResponseHeaderType responseValue = ConvertResponseHeader( returnvalue );
+                    WebCaseGenerationETorritix.ResponseHeaderType responseValue = ConvertResponseHeader( nReturnvalue );
 
                     return responseValue;
 
