@@ -48,7 +48,7 @@ namespace Torritix.Services.Ph.Ome.Persistence
         // all rows of the table named like T
         public List<T> Get<T>() where T : new()
         {
-            return Query<T>("", new Dictionary<string, object>());
+            return Query<T>("", null);
         }
 
         // insert the row, or replace the one with the same key
