@@ -354,7 +354,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                 ClientType = myClientType,
                 ClientHostName = myClientName,
                 ClientIPAddress = myClientIP,
-                RequestId = (myMessageId++).ToString(),
+                RequestId = (System.Threading.Interlocked.Increment(ref myMessageId) - 1).ToString(),
                 ClientVersion = Setting.Settings.GetInstance().Version
             };
 
@@ -1188,7 +1188,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
               
                     cases = CaseResponseDataTypeToRawCaseData(new List<CaseResponseDataType>(caseResponseDataArray));
                 }
-                else if (returnHeader != null)
+                else if (returnHeader != null && returnHeader.ReturnMessaging != null)
                 { 
                     Logger.GetInstance().LogEvent(GetType().Name, LogLevel.TRACE, "Retrieved no case info.");
                     Logger.GetInstance().LogEvent(GetType().Name, LogLevel.INFO, returnHeader.ReturnMessaging.Code + ": " + returnHeader.ReturnMessaging.Message );
