@@ -1475,18 +1475,18 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                 bool isMMSet = Settings.GetInstance().MaintenanceMode;
 
                 DateTime dtStartTime;
-                bool isNotEventStorm = false;
+                bool isEventStorm = false;
 
                 if (DateTime.TryParse(Settings.GetInstance().MaintenanceModeStartTime, out dtStartTime))
                 {
-                    isNotEventStorm = true;
+                    isEventStorm = true;
                 }
 
                 // Manual and event-storm maintenance mode share the MaintenanceMode flag. They
                 // differ only by whether MaintenanceModeStartTime parses as a date. With no
                 // parsable start time the mode counts as manual, so the manual setter has to clear
                 // the start time.
-                return isMMSet && (!isNotEventStorm);
+                return isMMSet && (!isEventStorm);
             }
 
             set
