@@ -441,7 +441,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
 
                 //Get OM02 Email & Phone from DB
                 PersistenceManager persistenceManager = PersistenceManager.GetInstance();
-                ContactInformation currentContactInfo = (ContactInformation)persistenceManager.GetDefaultContact(UserType.PRIMARY, ApplicationConstants.DEFAULT_GROUP_ID);
+                ContactInformation currentContactInfo = persistenceManager.GetDefaultContact(UserType.PRIMARY, ApplicationConstants.DEFAULT_GROUP_ID);
 
                 //Set Custom Properties
                 List<PropertyType> customProperties = new List<PropertyType>();
@@ -1060,7 +1060,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                 {
                     // Get the group for the service tag figured out.
                     // if null go with default group ID
-                    GroupInformation groupInfo = Torritix.Services.Ph.Ome.Persistence.PersistenceManager.GetInstance().GetGroupForServiceTag(alert.ServiceTag);
+                    GroupInformation groupInfo = PersistenceManager.GetInstance().GetGroupForServiceTag(alert.ServiceTag);
 
                     long groupId = ApplicationConstants.DEFAULT_GROUP_ID;
                     if (groupInfo != null)
@@ -1266,7 +1266,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
             {
                 // Get the group for the service tag figured out.
                 // if null go with default group ID
-                GroupInformation groupInfo = Torritix.Services.Ph.Ome.Persistence.PersistenceManager.GetInstance().GetGroupForServiceTag(serviceTag);
+                GroupInformation groupInfo = PersistenceManager.GetInstance().GetGroupForServiceTag(serviceTag);
 
                 long groupId = ApplicationConstants.DEFAULT_GROUP_ID;
                 if (groupInfo != null)
@@ -1381,7 +1381,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                             if (!string.IsNullOrEmpty(tabDisplayName) || !string.IsNullOrEmpty(tabData.URL))
                             {
                                 // Encrypt URL - To prevent users from modifying the URL via DB and compromising application security.
-                                var encryptedUrl = Torritix.Services.PHome.Setting.PHomeEncryption.getInstance(Settings.DATA01, (Byte[])null).GetEncryptedString(tabData.URL);
+                                var encryptedUrl = PHomeEncryption.getInstance(Settings.DATA01, null).GetEncryptedString(tabData.URL);
 
                                 persistenceManager.Update<CloudUITabs>(new CloudUITabs()
                                 {
