@@ -66,27 +66,27 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// from the local settings, never from the incoming header. Properties stays unset when the
         /// source array is null or empty, so an empty array arrives as null.
         /// </summary>
-        SourceHeaderType ConvertSourceHeader(WebCaseGenerationETorritix.SourceHeaderType edell)
+        SourceHeaderType ConvertSourceHeader(WebCaseGenerationETorritix.SourceHeaderType eTorritix)
         {
             SourceHeaderType native = new SourceHeaderType()
             {
-                ClientHostName = edell.ClientHostName,
-                ClientId = edell.ClientId,
-                ClientIPAddress = edell.ClientIPAddress,
-                ClientType = edell.ClientType,
-                RequestId = edell.RequestId,
+                ClientHostName = eTorritix.ClientHostName,
+                ClientId = eTorritix.ClientId,
+                ClientIPAddress = eTorritix.ClientIPAddress,
+                ClientType = eTorritix.ClientType,
+                RequestId = eTorritix.RequestId,
                 ClientVersion = Settings.GetInstance().Version
             };
 
-            if ( edell.Properties != null && edell.Properties.Length > 0 )
+            if ( eTorritix.Properties != null && eTorritix.Properties.Length > 0 )
             {
-                native.Properties = new PropertyType[edell.Properties.Length];
-                for ( int i = 0; i < edell.Properties.Length; i++ )
+                native.Properties = new PropertyType[eTorritix.Properties.Length];
+                for ( int i = 0; i < eTorritix.Properties.Length; i++ )
                 {
                     native.Properties[i] = new PropertyType()
                     {
-                        Name = edell.Properties[i].Name,
-                        Value = edell.Properties[i].Value
+                        Name = eTorritix.Properties[i].Name,
+                        Value = eTorritix.Properties[i].Value
                     };
                 }
             }
@@ -100,7 +100,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// </summary>
         WebCaseGenerationETorritix.SourceHeaderType ConvertSourceHeader( SourceHeaderType native )
         {
-            WebCaseGenerationETorritix.SourceHeaderType edell = new WebCaseGenerationETorritix.SourceHeaderType()
+            WebCaseGenerationETorritix.SourceHeaderType eTorritix = new WebCaseGenerationETorritix.SourceHeaderType()
                 {
                     ClientHostName = native.ClientHostName,
                     ClientId = native.ClientId,
@@ -112,10 +112,10 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
 
             if ( native.Properties != null && native.Properties.Length > 0 )
             {
-                edell.Properties = new WebCaseGenerationETorritix.PropertyType[native.Properties.Length];
+                eTorritix.Properties = new WebCaseGenerationETorritix.PropertyType[native.Properties.Length];
                 for ( int i = 0; i < native.Properties.Length; i++ )
                 {
-                    edell.Properties[i] = new WebCaseGenerationETorritix.PropertyType()
+                    eTorritix.Properties[i] = new WebCaseGenerationETorritix.PropertyType()
                         {
                             Name = native.Properties[i].Name,
                             Value = native.Properties[i].Value
@@ -123,7 +123,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                 }
             }
 
-            return edell;
+            return eTorritix;
         }
 
         /// <summary>
@@ -132,13 +132,13 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// </summary>
         WebCaseGenerationETorritix.ReturnMessagingType ConvertReturnMessaging( ReturnMessagingType native )
         {
-            WebCaseGenerationETorritix.ReturnMessagingType edell = new WebCaseGenerationETorritix.ReturnMessagingType()
+            WebCaseGenerationETorritix.ReturnMessagingType eTorritix = new WebCaseGenerationETorritix.ReturnMessagingType()
             {
                 Code = native.Code,
                 Message = native.Message
             };
 
-            return edell;
+            return eTorritix;
         }
 
         /// <summary>
@@ -146,62 +146,62 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// contact throws. The secondary and shipping contacts are copied only when present, and
         /// otherwise stay unset.
         /// </summary>
-        CustomerHeaderType ConvertCustomerHeader(WebCaseGenerationETorritix.CustomerHeaderType edell)
+        CustomerHeaderType ConvertCustomerHeader(WebCaseGenerationETorritix.CustomerHeaderType eTorritix)
         {
             CustomerHeaderType native = new CustomerHeaderType()
             {
-                CompanyName = edell.CompanyName,
-                CountryCodeISO = edell.CountryCodeISO,
-                EmailOptIn = edell.EmailOptIn,
-                ReportingOptIn = edell.ReportingOptIn,
+                CompanyName = eTorritix.CompanyName,
+                CountryCodeISO = eTorritix.CountryCodeISO,
+                EmailOptIn = eTorritix.EmailOptIn,
+                ReportingOptIn = eTorritix.ReportingOptIn,
 
                 PrimaryContact = new ContactType()
                 {
-                    Country = edell.PrimaryContact.Country,
-                    EmailAddress = edell.PrimaryContact.EmailAddress,
-                    FaxNumber = edell.PrimaryContact.FaxNumber,
-                    FirstName = edell.PrimaryContact.FirstName,
-                    LastName = edell.PrimaryContact.LastName,
-                    PagerNumber = edell.PrimaryContact.PagerNumber,
-                    PhoneNumber1 = edell.PrimaryContact.PhoneNumber1,
-                    PhoneNumber2 = edell.PrimaryContact.PhoneNumber2,
-                    PreferContactMethod = edell.PrimaryContact.PreferContactMethod,
-                    PreferContactTimeframe = edell.PrimaryContact.PreferContactTimeframe,
-                    PreferLanguage = edell.PrimaryContact.PreferLanguage,
-                    TimeZone = edell.PrimaryContact.TimeZone
+                    Country = eTorritix.PrimaryContact.Country,
+                    EmailAddress = eTorritix.PrimaryContact.EmailAddress,
+                    FaxNumber = eTorritix.PrimaryContact.FaxNumber,
+                    FirstName = eTorritix.PrimaryContact.FirstName,
+                    LastName = eTorritix.PrimaryContact.LastName,
+                    PagerNumber = eTorritix.PrimaryContact.PagerNumber,
+                    PhoneNumber1 = eTorritix.PrimaryContact.PhoneNumber1,
+                    PhoneNumber2 = eTorritix.PrimaryContact.PhoneNumber2,
+                    PreferContactMethod = eTorritix.PrimaryContact.PreferContactMethod,
+                    PreferContactTimeframe = eTorritix.PrimaryContact.PreferContactTimeframe,
+                    PreferLanguage = eTorritix.PrimaryContact.PreferLanguage,
+                    TimeZone = eTorritix.PrimaryContact.TimeZone
                 }
             };
 
-            if ( edell.SecondaryContact != null )
+            if ( eTorritix.SecondaryContact != null )
             {
                 native.SecondaryContact = new ContactType()
                     {
-                        Country = edell.SecondaryContact.Country,
-                        EmailAddress = edell.SecondaryContact.EmailAddress,
-                        FaxNumber = edell.SecondaryContact.FaxNumber,
-                        FirstName = edell.SecondaryContact.FirstName,
-                        LastName = edell.SecondaryContact.LastName,
-                        PagerNumber = edell.SecondaryContact.PagerNumber,
-                        PhoneNumber1 = edell.SecondaryContact.PhoneNumber1,
-                        PhoneNumber2 = edell.SecondaryContact.PhoneNumber2,
-                        PreferContactMethod = edell.SecondaryContact.PreferContactMethod,
-                        PreferContactTimeframe = edell.SecondaryContact.PreferContactTimeframe,
-                        PreferLanguage = edell.SecondaryContact.PreferLanguage,
-                        TimeZone = edell.SecondaryContact.TimeZone
+                        Country = eTorritix.SecondaryContact.Country,
+                        EmailAddress = eTorritix.SecondaryContact.EmailAddress,
+                        FaxNumber = eTorritix.SecondaryContact.FaxNumber,
+                        FirstName = eTorritix.SecondaryContact.FirstName,
+                        LastName = eTorritix.SecondaryContact.LastName,
+                        PagerNumber = eTorritix.SecondaryContact.PagerNumber,
+                        PhoneNumber1 = eTorritix.SecondaryContact.PhoneNumber1,
+                        PhoneNumber2 = eTorritix.SecondaryContact.PhoneNumber2,
+                        PreferContactMethod = eTorritix.SecondaryContact.PreferContactMethod,
+                        PreferContactTimeframe = eTorritix.SecondaryContact.PreferContactTimeframe,
+                        PreferLanguage = eTorritix.SecondaryContact.PreferLanguage,
+                        TimeZone = eTorritix.SecondaryContact.TimeZone
                     };
             }
 
-            if ( edell.ShippingContact != null )
+            if ( eTorritix.ShippingContact != null )
             {
                 native.ShippingContact = new AddressType()
                     {
-                       AddressLine1 = edell.ShippingContact.AddressLine1,
-                       AddressLine2 = edell.ShippingContact.AddressLine2,
-                       AddressLine3 = edell.ShippingContact.AddressLine3,
-                       City = edell.ShippingContact.City,
-                       Country = edell.ShippingContact.Country,
-                       State = edell.ShippingContact.State,
-                       Zip = edell.ShippingContact.Zip
+                       AddressLine1 = eTorritix.ShippingContact.AddressLine1,
+                       AddressLine2 = eTorritix.ShippingContact.AddressLine2,
+                       AddressLine3 = eTorritix.ShippingContact.AddressLine3,
+                       City = eTorritix.ShippingContact.City,
+                       Country = eTorritix.ShippingContact.Country,
+                       State = eTorritix.ShippingContact.State,
+                       Zip = eTorritix.ShippingContact.Zip
                     };
             }
 
@@ -212,41 +212,41 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// Returns null both for a null input and for an empty array, so the native service never
         /// receives a zero-length alert list.
         /// </summary>
-        AlertDataType[] ConvertAlertData(WebCaseGenerationETorritix.AlertDataType[] edell)
+        AlertDataType[] ConvertAlertData(WebCaseGenerationETorritix.AlertDataType[] eTorritix)
         {
             AlertDataType[] native = null;
-            if( edell != null && edell.Length > 0 )
+            if( eTorritix != null && eTorritix.Length > 0 )
             {
-                native = new AlertDataType[edell.Length];
-                for( int i = 0; i < edell.Length; i++ )
+                native = new AlertDataType[eTorritix.Length];
+                for( int i = 0; i < eTorritix.Length; i++ )
                 {
                     native[i] = new AlertDataType()
                         {
-                            CaseSeverity = edell[i].CaseSeverity,
-                            DeviceIP = edell[i].DeviceIP,
-                            DeviceModel = edell[i].DeviceModel,
-                            DeviceName = edell[i].DeviceName,
-                            DeviceType = edell[i].DeviceType,
-                            DiagnosticsOptIn = edell[i].DiagnosticsOptIn,
-                            EventId = edell[i].EventId,
-                            EventSource = edell[i].EventSource,
-                            Message = edell[i].Message,
-                            OS = edell[i].OS,
-                            ServiceTag = edell[i].ServiceTag,
-                            Severity = edell[i].Severity,
-                            Timestamp = edell[i].Timestamp,
-                            TrapId = edell[i].TrapId
+                            CaseSeverity = eTorritix[i].CaseSeverity,
+                            DeviceIP = eTorritix[i].DeviceIP,
+                            DeviceModel = eTorritix[i].DeviceModel,
+                            DeviceName = eTorritix[i].DeviceName,
+                            DeviceType = eTorritix[i].DeviceType,
+                            DiagnosticsOptIn = eTorritix[i].DiagnosticsOptIn,
+                            EventId = eTorritix[i].EventId,
+                            EventSource = eTorritix[i].EventSource,
+                            Message = eTorritix[i].Message,
+                            OS = eTorritix[i].OS,
+                            ServiceTag = eTorritix[i].ServiceTag,
+                            Severity = eTorritix[i].Severity,
+                            Timestamp = eTorritix[i].Timestamp,
+                            TrapId = eTorritix[i].TrapId
                         };
 
-                    if ( edell[i].Properties != null && edell[i].Properties.Length > 0 )
+                    if ( eTorritix[i].Properties != null && eTorritix[i].Properties.Length > 0 )
                     {
-                        native[i].Properties = new PropertyType[edell[i].Properties.Length];
-                        for ( int j = 0; j < edell[i].Properties.Length; j++ )
+                        native[i].Properties = new PropertyType[eTorritix[i].Properties.Length];
+                        for ( int j = 0; j < eTorritix[i].Properties.Length; j++ )
                         {
                             native[i].Properties[j] = new PropertyType()
                             {
-                                Name = edell[i].Properties[j].Name,
-                                Value = edell[i].Properties[j].Value
+                                Name = eTorritix[i].Properties[j].Name,
+                                Value = eTorritix[i].Properties[j].Value
                             };
                         }
                     }
@@ -260,27 +260,27 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// The operation is read without a null check, so a null WebCaseOperation throws before any
         /// call is made.
         /// </summary>
-        WebCaseOperationType ConvertWebCaseOperation(WebCaseGenerationETorritix.WebCaseOperationType edell)
+        WebCaseOperationType ConvertWebCaseOperation(WebCaseGenerationETorritix.WebCaseOperationType eTorritix)
         {
             WebCaseOperationType native = new WebCaseOperationType()
             {
-                CaseNumber = edell.CaseNumber,
-                Message = edell.Message,
-                Operation = edell.Operation,
-                ServiceTag = edell.ServiceTag,
-                Status = edell.Status,
-                Timestamp = edell.Timestamp
+                CaseNumber = eTorritix.CaseNumber,
+                Message = eTorritix.Message,
+                Operation = eTorritix.Operation,
+                ServiceTag = eTorritix.ServiceTag,
+                Status = eTorritix.Status,
+                Timestamp = eTorritix.Timestamp
             };
 
-            if ( edell.Properties != null && edell.Properties.Length > 0 )
+            if ( eTorritix.Properties != null && eTorritix.Properties.Length > 0 )
             {
-                native.Properties = new PropertyType[edell.Properties.Length];
-                for ( int i = 0; i < edell.Properties.Length; i++ )
+                native.Properties = new PropertyType[eTorritix.Properties.Length];
+                for ( int i = 0; i < eTorritix.Properties.Length; i++ )
                 {
                     native.Properties[i] = new PropertyType()
                     {
-                        Name = edell.Properties[i].Name,
-                        Value = edell.Properties[i].Value
+                        Name = eTorritix.Properties[i].Name,
+                        Value = eTorritix.Properties[i].Value
                     };
                 }
             }
@@ -295,13 +295,13 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// </summary>
         WebCaseGenerationETorritix.CaseResponseDataType[] ConvertCaseResponseData( CaseResponseDataType[] native )
         {
-            WebCaseGenerationETorritix.CaseResponseDataType[] edell = null;
+            WebCaseGenerationETorritix.CaseResponseDataType[] eTorritix = null;
             if ( native != null && native.Length > 0 )
             {
-                edell = new WebCaseGenerationETorritix.CaseResponseDataType[native.Length];
+                eTorritix = new WebCaseGenerationETorritix.CaseResponseDataType[native.Length];
                 for( int i = 0; i < native.Length; i++ )
                 {
-                    edell[i] = new WebCaseGenerationETorritix.CaseResponseDataType()
+                    eTorritix[i] = new WebCaseGenerationETorritix.CaseResponseDataType()
                     {
                         CaseStatus = (WebCaseGenerationETorritix.CaseStatusType)Enum.Parse( typeof( WebCaseGenerationETorritix.CaseStatusType ), native[i].CaseStatus.ToString() ),
                         WarrantyStatus = (WebCaseGenerationETorritix.WarrantyStatusType)Enum.Parse( typeof( WebCaseGenerationETorritix.WarrantyStatusType ), native[i].WarrantyStatus.ToString() ),
@@ -311,10 +311,10 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                     // CaseInfos stays unset when the native list is null or empty.
                     if ( native[i].CaseInfos != null && native[i].CaseInfos.Length > 0 )
                     {
-                        edell[i].CaseInfos = new WebCaseGenerationETorritix.CaseInfoType[native[i].CaseInfos.Length];
+                        eTorritix[i].CaseInfos = new WebCaseGenerationETorritix.CaseInfoType[native[i].CaseInfos.Length];
                         for( int j = 0; j < native[i].CaseInfos.Length; j++ )
                         {
-                            edell[i].CaseInfos[j] = new WebCaseGenerationETorritix.CaseInfoType()
+                            eTorritix[i].CaseInfos[j] = new WebCaseGenerationETorritix.CaseInfoType()
                             {
                                 CaseId = native[i].CaseInfos[j].CaseId,
                                 ClosedOn = native[i].CaseInfos[j].ClosedOn,
@@ -331,7 +331,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                 }
             }
 
-            return edell;
+            return eTorritix;
         }
 
         /// <summary>
@@ -340,29 +340,29 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// </summary>
         WebCaseGenerationETorritix.ResponseHeaderType ConvertResponseHeader( ResponseHeaderType native )
         {
-            WebCaseGenerationETorritix.ResponseHeaderType edell = new WebCaseGenerationETorritix.ResponseHeaderType()
+            WebCaseGenerationETorritix.ResponseHeaderType eTorritix = new WebCaseGenerationETorritix.ResponseHeaderType()
             {
                 SourceHeader = ConvertSourceHeader( native.SourceHeader ),
                 ReturnMessaging = ConvertReturnMessaging( native.ReturnMessaging )
             };
 
-            return edell;
+            return eTorritix;
         }
 
         /// <summary>
         /// A null reason maps to null. The rating is mapped by name, so an ETorritix rating with no
         /// native member of that name throws.
         /// </summary>
-        ReasonType ConvertReasonType(WebCaseGenerationETorritix.ReasonType edell)
+        ReasonType ConvertReasonType(WebCaseGenerationETorritix.ReasonType eTorritix)
         {
             ReasonType native = null;
 
-            if( edell != null )
+            if( eTorritix != null )
             {
                 native = new ReasonType()
                     {
-                        Message = edell.Message,
-                        Rating = (RatingType)Enum.Parse( typeof( RatingType ), edell.Rating.ToString() )
+                        Message = eTorritix.Message,
+                        Rating = (RatingType)Enum.Parse( typeof( RatingType ), eTorritix.Rating.ToString() )
                     };
             }
             return native;
@@ -642,34 +642,34 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// caller left unset is still left out of the serialized request. Null and empty device
         /// lists both become null.
         /// </summary>
-        private DeviceRequestDataType[] ConvertDeviceUploadData( WebCaseGenerationETorritix.DeviceRequestDataType[] edell )
+        private DeviceRequestDataType[] ConvertDeviceUploadData( WebCaseGenerationETorritix.DeviceRequestDataType[] eTorritix )
         {
             DeviceRequestDataType[] native = null;
-            if( edell != null && edell.Length > 0 )
+            if( eTorritix != null && eTorritix.Length > 0 )
             {
-                native = new DeviceRequestDataType[edell.Length];
-                for( int i = 0; i < edell.Length; i++ )
+                native = new DeviceRequestDataType[eTorritix.Length];
+                for( int i = 0; i < eTorritix.Length; i++ )
                 {
                     native[i] = new DeviceRequestDataType()
                     {
-                        DeviceIP = edell[i].DeviceIP,
-                        DeviceModel = edell[i].DeviceModel,
-                        DeviceName = edell[i].DeviceName,
-                        DeviceType = edell[i].DeviceType,
-                        DiagnosticsOptIn = edell[i].DiagnosticsOptIn,
-                        DiagnosticsOptInSpecified = edell[i].DiagnosticsOptInSpecified,
-                        OS = edell[i].OS,
-                        ServiceTag = edell[i].ServiceTag
+                        DeviceIP = eTorritix[i].DeviceIP,
+                        DeviceModel = eTorritix[i].DeviceModel,
+                        DeviceName = eTorritix[i].DeviceName,
+                        DeviceType = eTorritix[i].DeviceType,
+                        DiagnosticsOptIn = eTorritix[i].DiagnosticsOptIn,
+                        DiagnosticsOptInSpecified = eTorritix[i].DiagnosticsOptInSpecified,
+                        OS = eTorritix[i].OS,
+                        ServiceTag = eTorritix[i].ServiceTag
                     };
-                    if( edell[i].Properties != null && edell[i].Properties.Length > 0 )
+                    if( eTorritix[i].Properties != null && eTorritix[i].Properties.Length > 0 )
                     {
-                        native[i].Properties = new PropertyType[edell[i].Properties.Length];
-                        for( int j = 0; j < edell[i].Properties.Length; j++ )
+                        native[i].Properties = new PropertyType[eTorritix[i].Properties.Length];
+                        for( int j = 0; j < eTorritix[i].Properties.Length; j++ )
                         {
                             native[i].Properties[j] = new PropertyType()
                             {
-                                Name = edell[i].Properties[j].Name,
-                                Value = edell[i].Properties[j].Value
+                                Name = eTorritix[i].Properties[j].Name,
+                                Value = eTorritix[i].Properties[j].Value
                             };
                         }
                     }
@@ -684,13 +684,13 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
         /// </summary>
         private WebCaseGenerationETorritix.DeviceResponseDataType[] ConvertUploadStatusResponseData( DeviceResponseDataType[] native )
         {
-            WebCaseGenerationETorritix.DeviceResponseDataType[] edell = null;
+            WebCaseGenerationETorritix.DeviceResponseDataType[] eTorritix = null;
             if( native != null && native.Length > 0 )
             {
-                edell = new WebCaseGenerationETorritix.DeviceResponseDataType[native.Length];
+                eTorritix = new WebCaseGenerationETorritix.DeviceResponseDataType[native.Length];
                 for( int i = 0; i < native.Length; i++ )
                 {
-                    edell[i] = new WebCaseGenerationETorritix.DeviceResponseDataType()
+                    eTorritix[i] = new WebCaseGenerationETorritix.DeviceResponseDataType()
                     {
                         StatusCode = native[i].StatusCode,
                         StatusMessage = native[i].StatusMessage,
@@ -698,7 +698,7 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
                     };
                 }
             }
-            return edell;
+            return eTorritix;
         }
     }
 }
